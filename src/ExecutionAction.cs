@@ -1,0 +1,7 @@
+namespace Zenrolor.Gui.Common
+{
+    /// <summary>
+    /// Parameterless, void callback type; any matching method or lambda converts implicitly.
+    /// </summary>
+    public delegate void ExecutionAction();
+}

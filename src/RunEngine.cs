@@ -892,18 +892,22 @@ namespace Zenrolor.Gui.Common
                                 TypeBuilder typeBuilder = moduleBuilder.DefineType(typeName, TypeAttributes.Public);
                                 string eventOwnerMethodName = "DynamicHandler_" + Guid.NewGuid().ToString();
                                 MethodBuilder methodBuilder = typeBuilder.DefineMethod(eventOwnerMethodName, MethodAttributes.Public, invoke.ReturnType, parameterTypes);
+                                // actionProxy is kept in a static field of the generated type,
+                                // so the emitted body can call ExecuteAction on it.
+                                FieldBuilder proxyField = typeBuilder.DefineField("actionProxy", typeof(MCEventHandler), FieldAttributes.Public | FieldAttributes.Static);
                                 ILGenerator iLGenerator = methodBuilder.GetILGenerator();
-                                // The emitted body pushes a fixed label string, the event's two
+                                // The emitted body pushes the handler object, the event's two
                                 // arguments, and the event name, then calls ExecuteAction and
                                 // returns. Argument 0 is the generated handler instance, so the
                                 // event arguments are 1 and 2.
-                                iLGenerator.Emit(OpCodes.Ldstr, "触发调用");
+                                iLGenerator.Emit(OpCodes.Ldsfld, proxyField);
                                 iLGenerator.Emit(OpCodes.Ldarg_1);
                                 iLGenerator.Emit(OpCodes.Ldarg_2);
                                 iLGenerator.Emit(OpCodes.Ldstr, controlPropertyName);
                                 iLGenerator.EmitCall(OpCodes.Callvirt, actionProxy.GetType().GetMethod("ExecuteAction"), null);
                                 iLGenerator.Emit(OpCodes.Ret);
                                 Type builtType = typeBuilder.CreateType();
+                                builtType.GetField("actionProxy").SetValue(null, actionProxy);
                                 object handlerObject = Activator.CreateInstance(builtType);
                                 MethodInfo eventOwner = builtType.GetMethod(eventOwnerMethodName);
                                 // The delegate is bound to an instance of the generated type and

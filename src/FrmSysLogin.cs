@@ -55,11 +55,13 @@ namespace Zenrolor.Gui.Common
             this.btnOK = new Button();
             this.btnCancel = new Button();
             this.SuspendLayout();
+            Label lblUserName = new Label { Text = "用户名", AutoSize = true, Location = new System.Drawing.Point(20, 23) };
+            Label lblPassword = new Label { Text = "密码", AutoSize = true, Location = new System.Drawing.Point(20, 53) };
             this.txtUserName.Name = "txtUserName";
-            this.txtUserName.SetBounds(20, 20, 200, 21);
+            this.txtUserName.SetBounds(80, 20, 140, 21);
             this.txtPassword.Name = "txtPassword";
             this.txtPassword.PasswordChar = '*';
-            this.txtPassword.SetBounds(20, 50, 200, 21);
+            this.txtPassword.SetBounds(80, 50, 140, 21);
             this.lblMessage.Name = "lblMessage";
             this.lblMessage.SetBounds(20, 80, 200, 20);
             this.btnOK.Name = "btnOK";
@@ -73,7 +75,7 @@ namespace Zenrolor.Gui.Common
             this.AcceptButton = this.btnOK;
             this.CancelButton = this.btnCancel;
             this.ClientSize = new System.Drawing.Size(240, 150);
-            this.Controls.AddRange(new Control[] { this.txtUserName, this.txtPassword, this.lblMessage, this.btnOK, this.btnCancel });
+            this.Controls.AddRange(new Control[] { lblUserName, lblPassword, this.txtUserName, this.txtPassword, this.lblMessage, this.btnOK, this.btnCancel });
             this.FormBorderStyle = FormBorderStyle.FixedDialog;
             this.StartPosition = FormStartPosition.CenterParent;
             this.Text = "登录";

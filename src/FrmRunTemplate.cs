@@ -227,8 +227,8 @@ namespace Zenrolor.Gui.Common
             }
         }
         /// <summary>
-        /// When true, ExecuteAction appends the permission action to LoadActionList whenever it
-        /// runs for this screen.
+        /// When true, ExecuteAction appends the permission action to LoadActionList the first time
+        /// it runs for this screen.
         /// </summary>
         public bool MCPurview
         {

@@ -99,7 +99,8 @@ namespace Zenrolor.Gui.Common
                         designAction.GUID = "EE88F12802884A19B5D9BE2310E2B605";
                         designAction.Name = "通用权限控制";
                         designAction.Remark = "根据权限处理界面控件";
-                        (sender as FrmRunTemplate).LoadActionList.Add(designAction);
+                        if (!(sender as FrmRunTemplate).LoadActionList.Exists(a => a.GUID == designAction.GUID))
+                            (sender as FrmRunTemplate).LoadActionList.Add(designAction);
                     }
                 }
                 // The class name is placed inside a quoted XPath literal. If EventXmlDoc is null,

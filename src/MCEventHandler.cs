@@ -72,7 +72,9 @@ namespace Zenrolor.Gui.Common
                         action.GUID = "EE88F12802884A19B5D9BE2310E2B605";
                         action.Name = "通用权限控制";
                         action.Remark = "根据权限处理界面控件";
-                        (sender as FrmRunTemplate).LoadActionList.Add(action);
+                        // Appended once; later load or activated events find it already listed.
+                        if (!(sender as FrmRunTemplate).LoadActionList.Exists(a => a.GUID == action.GUID))
+                            (sender as FrmRunTemplate).LoadActionList.Add(action);
                     }
                 }
 
@@ -83,15 +85,17 @@ namespace Zenrolor.Gui.Common
                     {
                         // FindForm returns the button's containing form, and the cast gives null
                         // when that form is not a FrmRunTemplate.
-                        FrmSysLogin f = new FrmSysLogin(((sender as MCButton)).FindForm() as FrmRunTemplate, sender as MCButton);
-                        //如果得到验证，则继续执行按钮命令
-                        if (f.ShowDialog() != DialogResult.OK)
+                        using (FrmSysLogin f = new FrmSysLogin(((sender as MCButton)).FindForm() as FrmRunTemplate, sender as MCButton))
                         {
-                            // Any result other than OK ends the method before the configured
-                            // actions run.
-                            return;
+                            //如果得到验证，则继续执行按钮命令
+                            if (f.ShowDialog() != DialogResult.OK)
+                            {
+                                // Any result other than OK ends the method before the configured
+                                // actions run.
+                                return;
+                            }
+                            f.Close();
                         }
-                        f.Close();
                     }
                 }
 

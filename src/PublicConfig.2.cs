@@ -103,7 +103,14 @@ namespace Zenrolor.Gui.Common
                     {
                         _propertyXmlDoc = new XmlDocument();
                     }
-                    _propertyXmlDoc.Load(xmlFilePath);
+                    try
+                    {
+                        _propertyXmlDoc.Load(xmlFilePath);
+                    }
+                    catch (XmlException ex)
+                    {
+                        LoggingService<PublicConfig>.Error(ex.Message + "\r\n" + ex.StackTrace);
+                    }
                 }
 
                 if (File.Exists(actionXmlFilePath))
@@ -113,7 +120,14 @@ namespace Zenrolor.Gui.Common
                     {
                         _actionXmlDoc = new XmlDocument();
                     }
-                    _actionXmlDoc.Load(actionXmlFilePath);
+                    try
+                    {
+                        _actionXmlDoc.Load(actionXmlFilePath);
+                    }
+                    catch (XmlException ex)
+                    {
+                        LoggingService<PublicConfig>.Error(ex.Message + "\r\n" + ex.StackTrace);
+                    }
                 }
 
                 if (File.Exists(eventXmlFilePath))
@@ -128,8 +142,8 @@ namespace Zenrolor.Gui.Common
             }
             catch (Exception ex)
             {
-                // An exception here stops any documents after the failing one from loading; the
-                // instance is still created.
+                // A malformed document is logged above and the others still load; any other
+                // exception here is logged and the instance is still created.
                 LoggingService<PublicConfig>.Error(ex.Message + "\r\n" + ex.StackTrace);
             }
         }

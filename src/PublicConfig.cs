@@ -99,9 +99,15 @@ namespace Zenrolor.Gui.Common
                         _propertyXmlDoc = new XmlDocument();
                     }
 
-                    // A malformed file throws here. The catch below then skips the documents that
-                    // follow it.
-                    _propertyXmlDoc.Load(xmlPath);
+                    // A malformed file is logged here, and the documents that follow still load.
+                    try
+                    {
+                        _propertyXmlDoc.Load(xmlPath);
+                    }
+                    catch (XmlException e)
+                    {
+                        LoggingService.Error(e.Message + "\r\n" + e.StackTrace);
+                    }
                 }
 
                 if (File.Exists(xmlPathAction))
@@ -112,7 +118,14 @@ namespace Zenrolor.Gui.Common
                         _actionXmlDoc = new XmlDocument();
                     }
 
-                    _actionXmlDoc.Load(xmlPathAction);
+                    try
+                    {
+                        _actionXmlDoc.Load(xmlPathAction);
+                    }
+                    catch (XmlException e)
+                    {
+                        LoggingService.Error(e.Message + "\r\n" + e.StackTrace);
+                    }
                 }
 
                 if (File.Exists(xmlPathEvent))

@@ -177,6 +177,7 @@ namespace Zenrolor.Gui.Common
         }
         public void Simulation(TreeNode node, FormShowType showType, params object[] prams)
         {
+            IDisposable tempForm = null;
             try
             {
                 if (!_isLoad)
@@ -197,7 +198,7 @@ namespace Zenrolor.Gui.Common
                     {
                         if (_runForms[node.Name].IsDisposed)
                         {
-                            _runForms.Remove(node.Name);
+                            lock (_runForms) _runForms.Remove(node.Name);
                         }
                     }
                     #endregion
@@ -219,10 +220,9 @@ namespace Zenrolor.Gui.Common
                             Dictionary<string, ObjectDescriptor> dic = XmlHandler.ParseFormXml(path);
                             //打开(创建)一个Form文件
                             HostSurfaceManager hsm = ZenrolorServiceManager.Instance.HostSurfaceManager;
-                            var tempForm = hsm.LoadNewHost(path);
+                            tempForm = hsm.LoadNewHost(path);
                             List<IComponent> com = hsm.basicHostLoader.mComponents;
                             frm = new FrmRunTemplate();
-                            _runForms.Add(node.Name, frm);
 
                             //克隆控件,先设置Form属性
                             if (com.Count > 0)
@@ -275,6 +275,7 @@ namespace Zenrolor.Gui.Common
 
                             //绑定关闭事件来释放所有资源
                             frm.Disposed += new EventHandler(frm_Disposed);
+                            lock (_runForms) _runForms.Add(node.Name, frm);
                         }
                         else
                         {
@@ -334,6 +335,7 @@ namespace Zenrolor.Gui.Common
             }
             catch (Exception ex)
             {
+                if (tempForm != null) tempForm.Dispose();
                 LoggingService<RunEngine>.Error(ex.Message);
                 LoggingService<RunEngine>.Error(ex.StackTrace);
             }
@@ -362,7 +364,7 @@ namespace Zenrolor.Gui.Common
                     {
                         if (_runForms[dllFileName].IsDisposed)
                         {
-                            _runForms.Remove(dllFileName);
+                            lock (_runForms) _runForms.Remove(dllFileName);
                         }
                     }
                     #endregion
@@ -381,7 +383,6 @@ namespace Zenrolor.Gui.Common
 
                         frm = new FrmRunTemplate();
                         frm.Name = dllFileName;
-                        _runForms.Add(dllFileName, frm);
 
                         Assembly assembly = Assembly.LoadFrom(path);
 
@@ -413,6 +414,7 @@ namespace Zenrolor.Gui.Common
 
                         //绑定关闭事件来释放所有资源
                         frm.Disposed += new EventHandler(frm_Disposed);
+                        lock (_runForms) _runForms.Add(dllFileName, frm);
                     }
                     else
                     {
@@ -695,7 +697,7 @@ namespace Zenrolor.Gui.Common
 
                                             // 创建新的程序集和模块
                                             AssemblyBuilder DynamicAssembly = AppDomain.CurrentDomain.DefineDynamicAssembly(
-                                                DynamicAssemblyName, AssemblyBuilderAccess.Run);
+                                                DynamicAssemblyName, AssemblyBuilderAccess.RunAndCollect);
 
                                             ModuleBuilder DynamicModule = DynamicAssembly.DefineDynamicModule(
                                                 DynamicAssemblyName.Name);
@@ -713,11 +715,14 @@ namespace Zenrolor.Gui.Common
                                                 DynamicMethodName, MethodAttributes.Public,
                                                 InvokeMethod.ReturnType, paramTypes);
 
+                                            FieldBuilder handlerField = DynamicType.DefineField(
+                                                "controlEventHandler", typeof(MCEventHandler), FieldAttributes.Public | FieldAttributes.Static);
+
                                             ILGenerator generator = DynamicMethod.GetILGenerator();
 
                                             #region 生成方法体IL代码
 
-                                            generator.Emit(OpCodes.Ldstr, "触发调用");
+                                            generator.Emit(OpCodes.Ldsfld, handlerField);
 
                                             generator.Emit(OpCodes.Ldarg_1);
 
@@ -730,6 +735,7 @@ namespace Zenrolor.Gui.Common
                                             #endregion
 
                                             Type dynamicType = DynamicType.CreateType();
+                                            dynamicType.GetField("controlEventHandler").SetValue(null, controlEventHandler);
 
                                             // 创建动态处理器实例
                                             object dynamicHandlerInstance = Activator.CreateInstance(dynamicType);
@@ -759,7 +765,8 @@ namespace Zenrolor.Gui.Common
             try
             {
 #region 数据更新
-                Form[] Forms = _runForms.Values.ToArray();
+                Form[] Forms;
+                lock (_runForms) Forms = _runForms.Values.ToArray();
                 //组态界面通过Form.Tag 存储了其所有的子控件和工艺流程路径
                 foreach (Form frm in Forms)
                 {
@@ -1314,7 +1321,7 @@ namespace Zenrolor.Gui.Common
 
             if (_runForms.ContainsKey(temp.Name))
             {
-                _runForms.Remove(temp.Name);
+                lock (_runForms) _runForms.Remove(temp.Name);
             }
         }
         #endregion
@@ -1333,7 +1340,7 @@ namespace Zenrolor.Gui.Common
                     if (!_runForms[key].IsDisposed)
                     {
                         this._runForms[key].Close();
-                        _runForms.Remove(key);
+                        lock (_runForms) _runForms.Remove(key);
                     }
                 }
 

@@ -193,9 +193,11 @@ namespace Zenrolor.Gui.Common
             // A previous successful device start is stopped on its own thread before the factory
             // is configured again; clearing the flag keeps it false if no device file is found
             // this time.
+            System.Threading.Thread stopThread = null;
             if (_isLoad)
             {
-                new System.Threading.Thread(() => Factory.Instance.AllReadStop()) { }.Start();
+                stopThread = new System.Threading.Thread(() => Factory.Instance.AllReadStop()) { };
+                stopThread.Start();
                 _isLoad = false;
             }
             //获取设备配置文件路径
@@ -223,8 +225,9 @@ namespace Zenrolor.Gui.Common
                 Zenrolor.Equips.Factory.Instance.SetAllExceptEvent(OnExceptData);
 
                 // Reading starts on a separate thread, so Reload returns without waiting for the
-                // devices. _isLoad marks that the next Reload must stop them.
-                new System.Threading.Thread(() => Factory.Instance.AllReadStart()) { }.Start();
+                // devices; that thread first waits for the stop above, so the stop cannot come
+                // after the new start. _isLoad marks that the next Reload must stop them.
+                new System.Threading.Thread(() => { if (stopThread != null) stopThread.Join(); Factory.Instance.AllReadStart(); }) { }.Start();
                 _isLoad = true;
             }
             #endregion
@@ -283,7 +286,8 @@ namespace Zenrolor.Gui.Common
         public void Simulation(TreeNode node, FormShowType showType)
         {
             // Any exception while building or showing is logged with its stack and swallowed, so a
-            // failed screen simply does not appear.
+            // failed screen simply does not appear; a designer host loaded for it is disposed.
+            HostControl comp = null;
             try
             {
                 // A missing device connection is only logged; the screen is still built and shown,
@@ -311,7 +315,7 @@ namespace Zenrolor.Gui.Common
                         // replacement instead of showing a dead form.
                         if (_runForms[node.Name].IsDisposed)
                         {
-                            _runForms.Remove(node.Name);
+                            lock (_runForms) _runForms.Remove(node.Name);
                         }
                     }
                     //构造新的窗体
@@ -340,14 +344,12 @@ namespace Zenrolor.Gui.Common
                             // components. mComponents lists them with the root form first, which
                             // the code below relies on.
                             HostSurfaceManager surfaceManager = global::Zenrolor.Core.Service.ZenrolorServiceManager.Instance.HostSurfaceManager;
-                            HostControl comp = surfaceManager.LoadNewHost(formFilename);
+                            comp = surfaceManager.LoadNewHost(formFilename);
                             List<IComponent> tmp = surfaceManager.basicHostLoader.mComponents;
 
-                            // The form is cached before copying. CopyComponent returns the very
-                            // object it was given, so the cached entry and frm remain the same
-                            // form.
+                            // CopyComponent returns the very object it was given, so frm stays
+                            // the form that is cached once it is fully built.
                             frm = new FrmRunTemplate();
-                            _runForms.Add(node.Name, frm);
 
                             if (tmp.Count > 0)
                             {
@@ -405,6 +407,8 @@ namespace Zenrolor.Gui.Common
                             // Disposal calls frm_Disposed, which removes the form from _runForms
                             // by its Name.
                             frm.Disposed += new EventHandler(frm_Disposed);
+                            // Cached only now, so a build that throws is not shown on later opens.
+                            lock (_runForms) _runForms.Add(node.Name, frm);
                         }
                         else
                         {
@@ -467,7 +471,7 @@ namespace Zenrolor.Gui.Common
             }
             catch (Exception ex)
             {
-
+                if (comp != null) comp.Dispose();
                 ICSharpCode.Core.LoggingService.Error(ex.Message);
                 ICSharpCode.Core.LoggingService.Error(ex.StackTrace);
             }
@@ -495,6 +499,7 @@ namespace Zenrolor.Gui.Common
         {
             // This overload hosts the screen inside a caller's panel instead of the workbench, and
             // it never reuses workbench views.
+            HostControl comp = null;
             try
             {
                 // Calls that reach this lock run one at a time; the lock object is the shared
@@ -523,7 +528,7 @@ namespace Zenrolor.Gui.Common
                             // A disposed cached form is dropped so that it is rebuilt below.
                             if (_runForms[node.Name].IsDisposed)
                             {
-                                _runForms.Remove(node.Name);
+                                lock (_runForms) _runForms.Remove(node.Name);
                             }
                         }
                         //构造新的窗体
@@ -535,12 +540,11 @@ namespace Zenrolor.Gui.Common
                             // copy, then every other component copied, parented and bound in host
                             // order.
                             HostSurfaceManager surfaceManager = global::Zenrolor.Core.Service.ZenrolorServiceManager.Instance.HostSurfaceManager;
-                            HostControl comp = surfaceManager.LoadNewHost(formFilename);
+                            comp = surfaceManager.LoadNewHost(formFilename);
                             List<IComponent> tmp = surfaceManager.basicHostLoader.mComponents;
 
-                            // Cached before copying; CopyComponent hands back this same object.
+                            // CopyComponent hands back this same object, cached once fully built.
                             frm = new FrmRunTemplate();
-                            _runForms.Add(node.Name, frm);
 
                             if (tmp.Count > 0)
                             {
@@ -590,6 +594,7 @@ namespace Zenrolor.Gui.Common
                             // FormClosingEventArgs derives from EventArgs. Here the cache entry is
                             // cleared when the form starts closing, not when it is disposed.
                             frm.FormClosing += new FormClosingEventHandler(frm_Disposed);
+                            lock (_runForms) _runForms.Add(node.Name, frm);
                         }
                         else
                         {
@@ -601,14 +606,16 @@ namespace Zenrolor.Gui.Common
                             // A form with MCPurview set needs a successful login first. A
                             // cancelled login returns without showing it, and the built form stays
                             // cached.
-                            FrmSysLogin MCFrm = new FrmSysLogin(frm, null);
-                            if (MCFrm.ShowDialog() != DialogResult.OK)
+                            using (FrmSysLogin MCFrm = new FrmSysLogin(frm, null))
                             {
-                                return;
-                            }
-                            else
-                            {
-                                MCFrm.Close();
+                                if (MCFrm.ShowDialog() != DialogResult.OK)
+                                {
+                                    return;
+                                }
+                                else
+                                {
+                                    MCFrm.Close();
+                                }
                             }
                         }
                         // The form becomes a borderless child control filling the panel, which
@@ -625,6 +632,7 @@ namespace Zenrolor.Gui.Common
             }
             catch (Exception ex)
             {
+                if (comp != null) comp.Dispose();
                 ICSharpCode.Core.LoggingService.Error(ex.Message);
                 ICSharpCode.Core.LoggingService.Error(ex.StackTrace);
             }
@@ -884,9 +892,10 @@ namespace Zenrolor.Gui.Common
                                 }
                                 AssemblyName assName = new AssemblyName();
                                 // Every bound event gets its own dynamic assembly, module and
-                                // type, kept apart by fresh GUIDs in their names.
+                                // type, kept apart by fresh GUIDs in their names. The assembly is
+                                // collectible, so it is unloaded once its handler is unreachable.
                                 assName.Name = "DynamicTypes" + Guid.NewGuid().ToString();
-                                AssemblyBuilder asmDynTypes = AppDomain.CurrentDomain.DefineDynamicAssembly(assName, AssemblyBuilderAccess.Run);
+                                AssemblyBuilder asmDynTypes = AppDomain.CurrentDomain.DefineDynamicAssembly(assName, AssemblyBuilderAccess.RunAndCollect);
                                 ModuleBuilder moduleBuilder = asmDynTypes.DefineDynamicModule(assName.Name);
                                 string typeName = "Handler" + Guid.NewGuid().ToString();
                                 TypeBuilder typeBuilder = moduleBuilder.DefineType(typeName, TypeAttributes.Public);
@@ -939,7 +948,9 @@ namespace Zenrolor.Gui.Common
         {
             try
             {
-                Form[] forms = _runForms.Values.ToArray();
+                Form[] forms;
+                // The UI thread changes _runForms under the same lock.
+                lock (_runForms) forms = _runForms.Values.ToArray();
                 foreach (Form frm in forms)
                 {
                     // Hidden forms, and run forms with BHaveAction false, are skipped for this
@@ -1076,9 +1087,9 @@ namespace Zenrolor.Gui.Common
                     }
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-                
+                ICSharpCode.Core.LoggingService.Error(ex.Message + "\r\n" + ex.StackTrace);
             }
         }
 
@@ -1152,7 +1163,7 @@ namespace Zenrolor.Gui.Common
             Form frm = sender as Form;
             if (_runForms.ContainsKey(frm.Name))
             {
-                _runForms.Remove(frm.Name);
+                lock (_runForms) _runForms.Remove(frm.Name);
             }
         }
         #endregion
@@ -1175,7 +1186,7 @@ namespace Zenrolor.Gui.Common
                     if (!_runForms[key].IsDisposed)
                     {
                         _runForms[key].Close();
-                        _runForms.Remove(key);
+                        lock (_runForms) _runForms.Remove(key);
                     }
                 }
             }

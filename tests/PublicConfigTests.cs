@@ -20,6 +20,9 @@ namespace Zenrolor.Gui.Common.Tests
                 PublicConfig.Instance.RefreshConfig();
                 Assert.NotNull(PublicConfig.Instance.PropertyXmlDoc.SelectSingleNode("Components/Component[@Name='Localized']"));
                 Assert.NotNull(PublicConfig.Instance.ActionXmlDoc.SelectSingleNode("Components/Component[@Name='Label']"));
+                File.WriteAllText(localized, "<Components><Component");
+                PublicConfig.Instance.RefreshConfig();
+                Assert.NotNull(PublicConfig.Instance.EventXmlDoc.SelectSingleNode("Components/Component[@Name='MCButton']"));
             }
             finally
             {

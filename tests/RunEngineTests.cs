@@ -90,6 +90,52 @@ namespace Zenrolor.Gui.Common.Tests
             });
         }
 
+        /// <summary>
+        /// 先声明 Value 后声明 Maximum 的控件：按布局顺序设置可行，按反射顺序拷贝时 Value 超出默认上限
+        /// </summary>
+        public class Gauge : Control
+        {
+            private int _maximum = 100;
+            private int _value;
+
+            public int Value
+            {
+                get { return _value; }
+                set { if (value > _maximum) throw new ArgumentOutOfRangeException("Value"); _value = value; }
+            }
+
+            public int Maximum
+            {
+                get { return _maximum; }
+                set { _maximum = value; }
+            }
+        }
+
+        [Fact]
+        public void AFailedBuildIsNotCachedAndItsHostIsDisposed()
+        {
+            File.WriteAllText(Path.Combine(Ui.ProjectPath, "Form", "gauge.xml"),
+                "<Object type=\"Zenrolor.Gui.Common.FrmRunTemplate\" name=\"gauge\"><Property name=\"Name\">gauge</Property>" +
+                "<Object type=\"" + typeof(Gauge).FullName + "\" name=\"gauge1\"><Property name=\"Maximum\">200</Property>" +
+                "<Property name=\"Value\">150</Property></Object></Object>");
+            Ui.Run(() =>
+            {
+                TreeNode node = new TreeNode("gauge") { Name = "gauge" };
+                Ui.Node("nodeForm").Nodes.Add(node);
+                try
+                {
+                    Assert.Null(Show("gauge"));
+                    var host = global::Zenrolor.Core.Service.ZenrolorServiceManager.Instance.HostSurfaceManager.basicHostLoader.mComponents;
+                    Assert.True(((Control)host[1]).IsDisposed);
+                    Assert.Null(Show("gauge"));
+                }
+                finally
+                {
+                    node.Remove();
+                }
+            });
+        }
+
         #endregion
 
         #region 设备读数与公式
@@ -197,6 +243,9 @@ namespace Zenrolor.Gui.Common.Tests
                     Assert.True(Ui.WaitFor(() => LogAfter(mark).Contains("EE88F12802884A19B5D9BE2310E2B605")));
                     log = LogAfter(mark);
                     Assert.True(log.IndexOf("C3000000000000000000000000000001") < log.IndexOf("EE88F12802884A19B5D9BE2310E2B605"));
+                    FrmRunTemplate auto = Engine.getActiveFrmByName("auto");
+                    new MCEventHandler().ExecuteAction(auto, EventArgs.Empty, "Activated");
+                    Assert.Single(auto.LoadActionList, a => a.GUID == "EE88F12802884A19B5D9BE2310E2B605");
                 }
                 finally
                 {
@@ -215,6 +264,7 @@ namespace Zenrolor.Gui.Common.Tests
                 {
                     Button button = (Button)Ui.Find(Show("Main"), "button1");
                     List<string> messages = new List<string>();
+                    List<Form> dialogs = new List<Form>();
                     Queue<Action<Form>> steps = new Queue<Action<Form>>();
                     System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer { Interval = 100 };
                     timer.Tick += (s, e) =>
@@ -223,6 +273,7 @@ namespace Zenrolor.Gui.Common.Tests
                         {
                             if (f is FrmSysLogin && steps.Count > 0)
                             {
+                                dialogs.Add(f);
                                 steps.Dequeue()(f);
                                 messages.Add(Ui.Find(f, "lblMessage").Text);
                                 return;
@@ -246,7 +297,12 @@ namespace Zenrolor.Gui.Common.Tests
                     steps.Enqueue(f => login(f, "admin", "bad", "btnOK"));
                     steps.Enqueue(f => login(f, "admin", "123456", "btnOK"));
                     button.PerformClick();
+                    AddAutoScreen();
+                    steps.Enqueue(f => login(f, "admin", "123456", "btnCancel"));
+                    Engine.Run("auto", new Panel());
                     timer.Stop();
+                    Assert.Null(Engine.getActiveFrmByName("auto").Parent);
+                    Assert.All(dialogs, f => Assert.True(f.IsDisposed));
                     Assert.Equal("请输入用户名", messages[1]);
                     Assert.Equal("用户名或密码错误", messages[2]);
                     Assert.Contains(action, LogAfter(mark));

@@ -85,7 +85,7 @@ namespace Zenrolor.Gui.Common
                     {
                         // FindForm returns the button's containing form, and the cast gives null
                         // when that form is not a FrmRunTemplate.
-                        using (FrmSysLogin f = new FrmSysLogin(((sender as MCButton)).FindForm() as FrmRunTemplate, sender as MCButton))
+                        using (FrmSysLogin f = new FrmSysLogin((sender as MCButton).FindForm() as FrmRunTemplate, sender as MCButton))
                         {
                             //如果得到验证，则继续执行按钮命令
                             if (f.ShowDialog() != DialogResult.OK)

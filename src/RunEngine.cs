@@ -196,7 +196,7 @@ namespace Zenrolor.Gui.Common
             System.Threading.Thread stopThread = null;
             if (_isLoad)
             {
-                stopThread = new System.Threading.Thread(() => Factory.Instance.AllReadStop()) { };
+                stopThread = new System.Threading.Thread(() => Factory.Instance.AllReadStop());
                 stopThread.Start();
                 _isLoad = false;
             }
@@ -227,7 +227,7 @@ namespace Zenrolor.Gui.Common
                 // Reading starts on a separate thread, so Reload returns without waiting for the
                 // devices; that thread first waits for the stop above, so the stop cannot come
                 // after the new start. _isLoad marks that the next Reload must stop them.
-                new System.Threading.Thread(() => { if (stopThread != null) stopThread.Join(); Factory.Instance.AllReadStart(); }) { }.Start();
+                new System.Threading.Thread(() => { if (stopThread != null) stopThread.Join(); Factory.Instance.AllReadStart(); }).Start();
                 _isLoad = true;
             }
             #endregion
@@ -325,7 +325,7 @@ namespace Zenrolor.Gui.Common
                         string[] keys = Workbench.WorkbenchSingleton.Workbench.ViewContentDic.Keys.ToArray();
                         // Disposed run forms are also removed from the workbench's view table, so
                         // the name check below cannot find a closed view.
-                        foreach (string key in keys.ToArray())
+                        foreach (string key in keys)
                         {
                             //如果内存中的窗体已经释放则从ViewContentDic中删除
                             if ((Workbench.WorkbenchSingleton.Workbench.ViewContentDic[key] as FrmRunTemplate).IsDisposed)
@@ -370,8 +370,6 @@ namespace Zenrolor.Gui.Common
                                 Component component = Activator.CreateInstance(cpType) as Component;
                                 //拷贝其它属性
                                 component = CopyComponent(compDic, tmp[i], component);
-                                //获取组件名称
-                                string objName = GetComponentName(tmp[i]);
                                 // Controls are placed under the control whose site name equals the
                                 // ParentName saved in the layout, or on the form when none
                                 // matches.
@@ -380,7 +378,7 @@ namespace Zenrolor.Gui.Common
                                     //// 获取当前控件的父控件
                                     Control parentControl = FindParentControl(compDic, frm, (Control)component);
                                     if (parentControl == null)
-                                        ((Control)frm).Controls.Add(component as System.Windows.Forms.Control);
+                                        frm.Controls.Add(component as System.Windows.Forms.Control);
                                     else
                                         parentControl.Controls.Add(component as System.Windows.Forms.Control);
                                 }
@@ -562,8 +560,6 @@ namespace Zenrolor.Gui.Common
                                 Component component = Activator.CreateInstance(cpType) as Component;
                                 //拷贝其它属性
                                 component = CopyComponent(compDic, tmp[i], component);
-                                //获取组件名称
-                                string objName = GetComponentName(tmp[i]);
                                 // Parent lookup matches the ParentName saved for this component
                                 // against site names already on the form.
                                 if (component is System.Windows.Forms.Control)
@@ -571,7 +567,7 @@ namespace Zenrolor.Gui.Common
                                     //// 获取当前控件的父控件
                                     Control parentControl = FindParentControl(compDic, frm, (Control)component);
                                     if (parentControl == null)
-                                        ((Control)frm).Controls.Add(component as System.Windows.Forms.Control);
+                                        frm.Controls.Add(component as System.Windows.Forms.Control);
                                     else
                                         parentControl.Controls.Add(component as System.Windows.Forms.Control);
                                 }

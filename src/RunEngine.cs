@@ -205,10 +205,10 @@ namespace Zenrolor.Gui.Common
             // The device file path mirrors the node's position below the root, with ".xml"
             // appended. If no node is named nodeDevice, xmlfile stays empty, File.Exists returns
             // false, and device reading is skipped.
-            TreeNode T = TreeViewHelper.GetFirstNodeByNodeName(_tree, "nodeDevice");
-            if (T != null)
+            TreeNode deviceNode = TreeViewHelper.GetFirstNodeByNodeName(_tree, "nodeDevice");
+            if (deviceNode != null)
             {
-                xmlfile = Path.Combine(_projectPath, TreeViewHelper.GetPathNoRoot(T)) + ".xml";
+                xmlfile = Path.Combine(_projectPath, TreeViewHelper.GetPathNoRoot(deviceNode)) + ".xml";
             }
 
             //判断设备组态配置文件是否存在
@@ -250,8 +250,8 @@ namespace Zenrolor.Gui.Common
             string xmlFile = string.Empty;
             if (_tree != null)
             {
-                TreeNode T = TreeViewHelper.GetFirstNodeByNodeName(_tree, "nodeDataSource");
-                xmlFile = Path.Combine(_projectPath, TreeViewHelper.GetPathNoRoot(T)) + ".xml";
+                TreeNode dataSourceNode = TreeViewHelper.GetFirstNodeByNodeName(_tree, "nodeDataSource");
+                xmlFile = Path.Combine(_projectPath, TreeViewHelper.GetPathNoRoot(dataSourceNode)) + ".xml";
                 return xmlFile;
             }
             else
@@ -345,31 +345,31 @@ namespace Zenrolor.Gui.Common
                             // the code below relies on.
                             HostSurfaceManager surfaceManager = global::Zenrolor.Core.Service.ZenrolorServiceManager.Instance.HostSurfaceManager;
                             comp = surfaceManager.LoadNewHost(formFilename);
-                            List<IComponent> tmp = surfaceManager.basicHostLoader.mComponents;
+                            List<IComponent> hostComponents = surfaceManager.basicHostLoader.mComponents;
 
                             // CopyComponent returns the very object it was given, so frm stays
                             // the form that is cached once it is fully built.
                             frm = new FrmRunTemplate();
 
-                            if (tmp.Count > 0)
+                            if (hostComponents.Count > 0)
                             {
                                 // The root form's site name, public fields and listed properties
                                 // are copied onto the run form.
-                                frm = CopyComponent(compDic, tmp[0], frm) as FrmRunTemplate;
+                                frm = CopyComponent(compDic, hostComponents[0], frm) as FrmRunTemplate;
                             }
                             // The remaining components are handled in host order. A control's
                             // parent is found only among controls already added, so a parent that
                             // appears later in the list leaves the child on the form itself.
-                            for (int i = 1; i < tmp.Count; i++)
+                            for (int i = 1; i < hostComponents.Count; i++)
                             {
                                 // Each copy is made through the type's public parameterless
                                 // constructor; a type without one throws, and the outer catch ends
                                 // the build.
-                                Type cpType = tmp[i].GetType();
+                                Type cpType = hostComponents[i].GetType();
                                 //获得Host中相应控件的类型的一个新实例
                                 Component component = Activator.CreateInstance(cpType) as Component;
                                 //拷贝其它属性
-                                component = CopyComponent(compDic, tmp[i], component);
+                                component = CopyComponent(compDic, hostComponents[i], component);
                                 // Controls are placed under the control whose site name equals the
                                 // ParentName saved in the layout, or on the form when none
                                 // matches.
@@ -539,27 +539,27 @@ namespace Zenrolor.Gui.Common
                             // order.
                             HostSurfaceManager surfaceManager = global::Zenrolor.Core.Service.ZenrolorServiceManager.Instance.HostSurfaceManager;
                             comp = surfaceManager.LoadNewHost(formFilename);
-                            List<IComponent> tmp = surfaceManager.basicHostLoader.mComponents;
+                            List<IComponent> hostComponents = surfaceManager.basicHostLoader.mComponents;
 
                             // CopyComponent hands back this same object, cached once fully built.
                             frm = new FrmRunTemplate();
 
-                            if (tmp.Count > 0)
+                            if (hostComponents.Count > 0)
                             {
                                 // Root form settings come from the first host component.
-                                frm = CopyComponent(compDic, tmp[0], frm) as FrmRunTemplate;
+                                frm = CopyComponent(compDic, hostComponents[0], frm) as FrmRunTemplate;
                             }
                             // Controls whose parent comes later in host order end up directly on
                             // the form.
-                            for (int i = 1; i < tmp.Count; i++)
+                            for (int i = 1; i < hostComponents.Count; i++)
                             {
                                 // Requires a public parameterless constructor on every component
                                 // type.
-                                Type cpType = tmp[i].GetType();
+                                Type cpType = hostComponents[i].GetType();
                                 //获得Host中相应控件的类型的一个新实例
                                 Component component = Activator.CreateInstance(cpType) as Component;
                                 //拷贝其它属性
-                                component = CopyComponent(compDic, tmp[i], component);
+                                component = CopyComponent(compDic, hostComponents[i], component);
                                 // Parent lookup matches the ParentName saved for this component
                                 // against site names already on the form.
                                 if (component is System.Windows.Forms.Control)
@@ -679,9 +679,9 @@ namespace Zenrolor.Gui.Common
             string objName = GetComponentName(c);
             foreach (Control control in top.Controls)
             {
-                Control tmp = FindParentControl(dic, control, c);
-                if (tmp != null)
-                    return tmp;
+                Control found = FindParentControl(dic, control, c);
+                if (found != null)
+                    return found;
                 else if (control.Site != null && control.Site.Name == dic[objName].ParentName)
                     return control;
             }
@@ -761,11 +761,11 @@ namespace Zenrolor.Gui.Common
                     PropertyDescriptor propertyDescriptor = controlPro[item.Name];
                     IList iList = propertyDescriptor.GetValue(source) as IList;//源控件集合
                     IList iListTarget = item.GetValue(destinationObj, null) as IList;//构造控件集合
-                    object[] tmp = new object[iList.Count];
-                    iList.CopyTo(tmp, 0);
+                    object[] items = new object[iList.Count];
+                    iList.CopyTo(items, 0);
 
                     //把自定义Component（source 控件为容器） 相应的子控件添加到frm中,迭代此方法直到没有子集合可以拷贝
-                    foreach (object obj in tmp)
+                    foreach (object obj in items)
                     {
                         // Only items of public types are copied; each copy comes from that type's
                         // parameterless constructor.
@@ -837,13 +837,13 @@ namespace Zenrolor.Gui.Common
                     PropertyInfo eventProperty = o.GetType().GetProperty(n.Attributes["Name"].Value);
                     if (eventProperty == null) continue;    //如果无该属性，则不调用
 
-                    object url = eventProperty.GetValue(o, null);
-                    if (url != null)
+                    object actionList = eventProperty.GetValue(o, null);
+                    if (actionList != null)
                     {
                         // Only a non-empty List<DesignAction> counts as configured actions;
                         // anything else, or an empty list, is skipped.
-                        if ((url as List<DesignAction>) == null ||
-                            (url as List<DesignAction>).Count == 0)
+                        if ((actionList as List<DesignAction>) == null ||
+                            (actionList as List<DesignAction>).Count == 0)
                         {
                             continue;
                         }
@@ -856,8 +856,8 @@ namespace Zenrolor.Gui.Common
                         if (!string.IsNullOrEmpty(controlPropertyName))
                         {
                             // A ControlPropertyName that names no event on the type is ignored.
-                            EventInfo en = o.GetType().GetEvent(controlPropertyName);
-                            if (en != null)
+                            EventInfo eventInfo = o.GetType().GetEvent(controlPropertyName);
+                            if (eventInfo != null)
                             {
                                 //只是控件页调用，显示测控选择框
                                 if (o.GetType() == typeof(FrmRunTemplate))
@@ -872,12 +872,12 @@ namespace Zenrolor.Gui.Common
                                     }
                                 }
                                 // The handler object wraps this component and its action list.
-                                MCEventHandler actionProxy = new MCEventHandler(o, url);//创建相应的worker对象
+                                MCEventHandler actionProxy = new MCEventHandler(o, actionList);//创建相应的worker对象
 
                                 #region 动态生成Event 并赋予执行
                                 // The emitted method's signature copies the event delegate's
                                 // Invoke, so it can be bound to that event type.
-                                Type delegateType = en.EventHandlerType;
+                                Type delegateType = eventInfo.EventHandlerType;
                                 MethodInfo invoke = delegateType.GetMethod("Invoke");//委托的含义
                                 if (invoke == null) continue;
                                 ParameterInfo[] parameters = invoke.GetParameters();
@@ -918,7 +918,7 @@ namespace Zenrolor.Gui.Common
                                 // The delegate is bound to an instance of the generated type and
                                 // added to the component's event.
                                 Delegate del = Delegate.CreateDelegate(delegateType, handlerObject, eventOwner);
-                                en.AddEventHandler(o, del);
+                                eventInfo.AddEventHandler(o, del);
                                 #endregion
                             }
                         }
@@ -1002,8 +1002,8 @@ namespace Zenrolor.Gui.Common
 
                 for (int k = 0; k < len; k++)
                 {
-                    Control t = allControls[k];
-                    string componentName = t.GetType().Name;
+                    Control control = allControls[k];
+                    string componentName = control.GetType().Name;
                    //找到当前控件对应的数据源属性dataObject的参数
                     XmlNode retArg = PublicConfig.Instance.ActionXmlDoc.SelectSingleNode(
                         string.Format("Components/Component[@Name=\"{0}\"]", componentName));       
@@ -1015,20 +1015,20 @@ namespace Zenrolor.Gui.Common
                         XmlNodeList properties = retArg.SelectNodes("Propertys/Property");
                         foreach (XmlNode n in properties)
                         {
-                            PropertyInfo controlpProperty = t.GetType().GetProperty(n.Attributes["Name"].Value);
-                            if (controlpProperty == null)
+                            PropertyInfo dataProperty = control.GetType().GetProperty(n.Attributes["Name"].Value);
+                            if (dataProperty == null)
                             {
                                 continue;
                             } //如果无该属性，则不调用
-                            object dataObject = controlpProperty.GetValue(t, null);
+                            object dataObject = dataProperty.GetValue(control, null);
                             if (dataObject != null)
                             {
                                 if (n.Attributes["ControlPropertyName"] == null)
                                 {
                                     continue;
                                 }
-                                PropertyInfo controlpProperty2 = t.GetType().GetProperty(n.Attributes["ControlPropertyName"].Value);
-                                if (controlpProperty2 == null)
+                                PropertyInfo controlProperty = control.GetType().GetProperty(n.Attributes["ControlPropertyName"].Value);
+                                if (controlProperty == null)
                                 {
                                     continue;
                                 }//如果无该属性，则不调用
@@ -1040,10 +1040,10 @@ namespace Zenrolor.Gui.Common
                                     // int target, Convert.ChangeType gives 26.
                                     if (((Dictionary<string, object>)e.Data).ContainsKey(dataObject.ToString()))
                                     {
-                                        lock (t)
+                                        lock (control)
                                         {
-                                            controlpProperty2.SetValue(t, ChangeType(((Dictionary<string, object>)e.Data)[dataObject.ToString()],
-                                            controlpProperty2.PropertyType.UnderlyingSystemType), null);
+                                            controlProperty.SetValue(control, ChangeType(((Dictionary<string, object>)e.Data)[dataObject.ToString()],
+                                            controlProperty.PropertyType.UnderlyingSystemType), null);
                                         }
                                     }
                                     else
@@ -1058,10 +1058,10 @@ namespace Zenrolor.Gui.Common
                                             // boolean result leaves the property unchanged.
                                             if (result != null && !(result is bool))
                                             {
-                                                lock (t)
+                                                lock (control)
                                                 {
-                                                    controlpProperty2.SetValue(t, ChangeType(result,
-                                                    controlpProperty2.PropertyType.UnderlyingSystemType), null);
+                                                    controlProperty.SetValue(control, ChangeType(result,
+                                                    controlProperty.PropertyType.UnderlyingSystemType), null);
                                                 }
                                             }
                                         }

@@ -1,4 +1,4 @@
-// 替身：代替平台的控件程序集（含 DesignAction，控件文件只引用 Zenrolor.Controls.Base） Zenrolor.Controls.Base / Zenrolor.Controls.Default、视图基类和停靠状态。
+// 替身：代替平台的控件程序集 Zenrolor.Controls.Base / Zenrolor.Controls.Default（含 DesignAction）、视图基类和停靠状态。
 using System.Collections.Generic;
 using System.Windows.Forms;
 using Zenrolor.Controls.Base;
